@@ -1,0 +1,25 @@
+namespace BallotRecognition.Models;
+
+/// <summary>
+/// A detected vote row together with the question number bound to it.
+/// </summary>
+internal sealed class NumberedVoteRow
+{
+    public NumberedVoteRow(DetectedVoteRow row, int? questionNumber, NumberBindingStatus status)
+    {
+        Row = row;
+        QuestionNumber = questionNumber;
+        Status = status;
+    }
+
+    public DetectedVoteRow Row { get; }
+
+    public int? QuestionNumber { get; }
+
+    public NumberBindingStatus Status { get; set; }
+
+    /// <summary>
+    /// Any status other than Assigned marks the row for manual review.
+    /// </summary>
+    public bool RequiresReview => Status != NumberBindingStatus.Assigned;
+}
