@@ -19,7 +19,7 @@ internal sealed class NumberedVoteRow
     public NumberBindingStatus Status { get; set; }
 
     /// <summary>
-    /// Any status other than Assigned marks the row for manual review.
+    /// Any status other than Recognized marks the row for manual review.
     /// </summary>
-    public bool RequiresReview => Status != NumberBindingStatus.Assigned;
+    public bool RequiresReview => Status != NumberBindingStatus.Recognized;
 }

@@ -42,7 +42,7 @@ internal sealed class BallotSplitProcessor
             // Any group flagged for review turns the whole result into a warning while still
             // returning all files.
             return new BallotSplitResult(
-                groups.Any(group => group.RequiresReview) ? SplitStatus.Warning : SplitStatus.Ok,
+                groups.Any(group => group.RequiresReview) ? SplitStatus.ReviewRequired : SplitStatus.Completed,
                 files,
                 pageCount);
         }
