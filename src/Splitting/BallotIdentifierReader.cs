@@ -35,7 +35,7 @@ internal sealed class BallotIdentifierReader(TesseractTextReader textReader)
         using var grayscale = new Mat();
         Cv2.CvtColor(search, grayscale, ColorConversionCodes.BGR2GRAY);
         using var binary = new Mat();
-        Cv2.Threshold(grayscale, binary, 0, 255, ThresholdTypes.Binary | ThresholdTypes.Otsu);
+        Cv2.Threshold(grayscale, binary, 0, 255, ThresholdTypes.BinaryInv | ThresholdTypes.Otsu);
         Cv2.FindContours(
             binary,
             out var contours,

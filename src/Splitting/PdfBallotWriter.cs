@@ -46,8 +46,9 @@ internal static class PdfBallotWriter
                 destination.AddPage(source.Pages[sourceIndex]);
             }
 
+            var pageCount = destination.PageCount;
             destination.Save(path);
-            result.Add(new SplitBallotFile(path, identifier, destination.PageCount));
+            result.Add(new SplitBallotFile(path, identifier, pageCount));
         }
 
         return result;
