@@ -72,12 +72,13 @@ public class BallotFileSplitterTests
     }
 
     [Fact]
-    public async Task Split_RefusesAPdfWithoutPages()
+    public async Task BothJobs_RefuseAPdfWithoutPages()
     {
         var pdf = ("%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[]/Count 0>>endobj\n"
             + "xref\n0 3\n0000000000 65535 f \n0000000009 00000 n \n0000000052 00000 n \n"
             + "trailer<</Size 3/Root 1 0 R>>\nstartxref\n96\n%%EOF\n").Select(character => (byte)character).ToArray();
 
         await Assert.ThrowsAsync<InvalidDataException>(() => new BallotFileSplitter().SplitAsync(pdf));
+        await Assert.ThrowsAsync<InvalidDataException>(() => new BallotVoteRecognizer().RecognizeAsync(pdf, "12"));
     }
 }
