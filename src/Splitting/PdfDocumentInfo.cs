@@ -6,7 +6,7 @@ namespace BallotRecognition.Splitting;
 
 /// <summary>
 /// Counts and renders PDF pages with PDFium; a page comes back as a three-channel BGR image at
-/// 300 dpi, so an A4 page is 2480 by 3508 pixels.
+/// 300 dpi, so an A4 page is about 2480 by 3508 pixels (PDFium rounds the width to 2479).
 /// </summary>
 internal static class PdfDocumentInfo
 {
