@@ -1,6 +1,18 @@
 namespace BallotRecognition.Models;
 
 /// <summary>
+/// Outcome of tying a question row to its printed number; only Recognized gives a usable number.
+/// </summary>
+internal enum NumberBindingStatus
+{
+    Recognized,
+    NumberNotFound,
+    MultipleNumbersFound,
+    OcrConflict,
+    DuplicateNumber
+}
+
+/// <summary>
 /// A detected vote row together with the question number bound to it.
 /// </summary>
 internal sealed class NumberedVoteRow

@@ -2,6 +2,12 @@ using OpenCvSharp;
 
 namespace BallotRecognition.Models;
 
+internal enum QuestionNumberMarkerStatus
+{
+    Recognized,
+    Conflict
+}
+
 /// <summary>
 /// Describes one question-number marker detected in the left area of the voting table.
 /// </summary>

@@ -13,12 +13,6 @@ internal sealed record BallotPageEvidence(
     string? Identifier,
     bool HasTitle);
 
-internal enum QuestionNumberMarkerStatus
-{
-    Recognized,
-    Conflict
-}
-
 /// <summary>
 /// Pages gathered under one identifier; the review flag can be raised later as pages are added.
 /// </summary>
