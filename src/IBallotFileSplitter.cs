@@ -1,10 +1,4 @@
-using OpenCvSharp;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
 using BallotRecognition.Models;
-using Point = OpenCvSharp.Point;
-using Rect = OpenCvSharp.Rect;
 
 namespace BallotRecognition;
 

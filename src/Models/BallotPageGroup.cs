@@ -1,8 +1,3 @@
-using System.Drawing;
-using OpenCvSharp;
-using PointF = OpenCvSharp.Point2f;
-using Rectangle = System.Drawing.Rectangle;
-
 namespace BallotRecognition.Models;
 
 /// <summary>

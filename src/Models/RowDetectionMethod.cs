@@ -1,7 +1,3 @@
-using Point = OpenCvSharp.Point;
-using Rect = OpenCvSharp.Rect;
-using RectangleF = System.Drawing.RectangleF;
-
 namespace BallotRecognition.Models;
 
 /// <summary>
