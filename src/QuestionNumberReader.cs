@@ -435,5 +435,5 @@ internal sealed class QuestionNumberReader
         return "tesseract";
     }
 
-    private sealed record Candidate(int Number, Rect Box, double Confidence, string Text, string state);
+    private sealed record Candidate(int Number, Rect Box, double Confidence, string Text, string State);
 }

@@ -43,24 +43,23 @@ internal static class InkAnalyzer
         }
 
         var total = width * height;
-        // This finds the median brightness, not the mode despite the name. With 9 pixels, halfway
-        // is 5.
+        // This finds the median brightness. With 9 pixels, halfway is 5.
         var halfway = (total + 1) / 2;
         var cumulative = 0;
-        var brightMode = 255;
+        var medianBrightness = 255;
         for (var value = 0; value < histogram.Length; value++)
         {
             cumulative += histogram[value];
             if (cumulative >= halfway)
             {
-                brightMode = value;
+                medianBrightness = value;
                 break;
             }
         }
 
         // The threshold sits 40 below the median, clamped to 170–210, so faint paper tint or
         // darker scans shift it. A median of 240 gives 200; 180 gives the floor of 170.
-        var threshold = Math.Clamp(brightMode - 40, 170, 210);
+        var threshold = Math.Clamp(medianBrightness - 40, 170, 210);
         var adaptiveDarkPixelMap = new bool[height, width];
         for (var y = 0; y < height; y++)
         {

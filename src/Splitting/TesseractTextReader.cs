@@ -45,7 +45,7 @@ internal sealed class TesseractTextReader
             // ArgumentList passes each value as a separate argument, so paths with spaces need no
             // quoting. The "stdout" argument makes Tesseract print the text instead of writing a
             // file.
-            foreach (var arguments in new[]
+            foreach (var argument in new[]
             {
                 imagePath,
                 "stdout",
@@ -55,7 +55,7 @@ internal sealed class TesseractTextReader
                 language
             })
             {
-                startInfo.ArgumentList.Add(arguments);
+                startInfo.ArgumentList.Add(argument);
             }
 
             if (!string.IsNullOrWhiteSpace(characterWhitelist))
