@@ -61,7 +61,7 @@ internal sealed class QuestionNumberReader
                 result.Add(new QuestionNumberMarker
                 {
                     Number = candidate.Number,
-                    Box = new Rect(candidate.Box.X, candidate.Box.Y, candidate.Box.Width, candidate.Box.Height),
+                    Box = candidate.Box,
                     Confidence = candidate.Confidence,
                     RawText = candidate.Text
                 });
